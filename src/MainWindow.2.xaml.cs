@@ -1,0 +1,614 @@
+using LibVLCSharp.Shared;
+using MeltaLin.Configuration;
+using MeltaLin.Models;
+using MeltaLin.Services;
+using System;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+
+namespace MeltaLin
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Builds the modal settings dialog in code. It covers language, parental PIN and app
+        /// updates; changes are applied only through Save, via SaveSettingsAsync.
+        /// </summary>
+        private void OpenSettingsWindow()
+        {
+            var dialog = new Window
+            {
+                Title = Tr("Settings"),
+                Width = 650,
+                Height = 720,
+                MinWidth = 600,
+                MinHeight = 620,
+                Owner = this,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                ResizeMode = ResizeMode.CanResizeWithGrip,
+                Background = new SolidColorBrush(Color.FromRgb(10, 15, 18)),
+                Foreground = Brushes.White,
+                ShowInTaskbar = false
+            };
+            ApplyDialogControlTheme(dialog);
+
+            var outer = new Grid { Margin = new Thickness(24) };
+            outer.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            outer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+
+            var content = new StackPanel();
+            var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = content };
+            Grid.SetRow(scroller, 0);
+            outer.Children.Add(scroller);
+
+            content.Children.Add(new TextBlock
+            {
+                Text = Tr("Settings").ToUpperInvariant(),
+                FontSize = 25,
+                FontWeight = FontWeights.Bold,
+                Foreground = new SolidColorBrush(Color.FromRgb(0, 255, 110)),
+                Margin = new Thickness(0, 0, 0, 20)
+            });
+
+            var languageCard = CreateSettingsCard();
+            var languagePanel = new StackPanel();
+            languagePanel.Children.Add(CreateSettingsTitle(Tr("Language")));
+            languageBox = new ComboBox
+            {
+                Height = 40,
+                FontSize = 14,
+                Foreground = Brushes.White,
+                Background = new SolidColorBrush(Color.FromRgb(20, 30, 36)),
+                BorderBrush = new SolidColorBrush(Color.FromRgb(67, 83, 92)),
+                Margin = new Thickness(0, 8, 0, 0)
+            };
+            foreach (var lang in LocalizationService.Languages)
+            {
+                var item = new ComboBoxItem { Content = lang.Name, Tag = lang.Code };
+                languageBox.Items.Add(item);
+                if (lang.Code == _userPreferences.Language) languageBox.SelectedItem = item;
+            }
+            // If the saved language code matches no entry, the first language is selected so the
+            // box is never empty.
+            if (languageBox.SelectedIndex < 0) languageBox.SelectedIndex = 0;
+            languagePanel.Children.Add(languageBox);
+            languageCard.Child = languagePanel;
+            content.Children.Add(languageCard);
+
+            var parentalCard = CreateSettingsCard();
+            var parentalPanel = new StackPanel();
+            parentalPanel.Children.Add(CreateSettingsTitle(Tr("ParentalControl")));
+            parentalEnabled = new CheckBox
+            {
+                Content = Tr("ParentalBlock"),
+                IsChecked = _userPreferences.ParentalControlEnabled,
+                FontSize = 14,
+                Margin = new Thickness(0, 10, 0, 12)
+            };
+            parentalPanel.Children.Add(parentalEnabled);
+            parentalPanel.Children.Add(new TextBlock { Text = Tr("CurrentPin"), Foreground = Brushes.LightGray });
+            currentPin = new PasswordBox { MaxLength = 8, Height = 38, FontSize = 16, Padding = new Thickness(8), Margin = new Thickness(0, 5, 0, 10) };
+            parentalPanel.Children.Add(currentPin);
+            var pinGrid = new Grid();
+            pinGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            pinGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
+            pinGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            var newPinPanel = new StackPanel();
+            newPinPanel.Children.Add(new TextBlock { Text = Tr("NewPin"), Foreground = Brushes.LightGray });
+            newPin = new PasswordBox { MaxLength = 8, Height = 38, FontSize = 16, Padding = new Thickness(8), Margin = new Thickness(0, 5, 0, 0) };
+            newPinPanel.Children.Add(newPin);
+            Grid.SetColumn(newPinPanel, 0);
+            pinGrid.Children.Add(newPinPanel);
+            var confirmPinPanel = new StackPanel();
+            confirmPinPanel.Children.Add(new TextBlock { Text = Tr("ConfirmPin"), Foreground = Brushes.LightGray });
+            confirmPin = new PasswordBox { MaxLength = 8, Height = 38, FontSize = 16, Padding = new Thickness(8), Margin = new Thickness(0, 5, 0, 0) };
+            confirmPinPanel.Children.Add(confirmPin);
+            Grid.SetColumn(confirmPinPanel, 2);
+            pinGrid.Children.Add(confirmPinPanel);
+            parentalPanel.Children.Add(pinGrid);
+            parentalPanel.Children.Add(new TextBlock { Text = Tr("PinRules"), Foreground = Brushes.Gray, FontSize = 12, Margin = new Thickness(0, 7, 0, 0) });
+            parentalCard.Child = parentalPanel;
+            content.Children.Add(parentalCard);
+
+            var updateCard = CreateSettingsCard();
+            var updatePanel = new StackPanel();
+            updatePanel.Children.Add(CreateSettingsTitle(Tr("AppUpdate")));
+            updatePanel.Children.Add(new TextBlock
+            {
+                Text = Tr("InstalledVersion") + ": " + _updateService.CurrentVersion,
+                Foreground = Brushes.LightGray,
+                Margin = new Thickness(0, 7, 0, 10)
+            });
+            updateStatus = new TextBlock
+            {
+                Text = string.Empty,
+                Foreground = Brushes.LightGray,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 0, 0, 10)
+            };
+            updatePanel.Children.Add(updateStatus);
+            var updateButtonsPanel = new StackPanel { Orientation = Orientation.Horizontal };
+            checkUpdate = new Button
+            {
+                Content = Tr("CheckUpdates"),
+                Height = 38,
+                MinWidth = 170,
+                Padding = new Thickness(14, 0, 14, 0)
+            };
+            installUpdate = new Button
+            {
+                Content = Tr("DownloadInstall"),
+                Height = 38,
+                MinWidth = 170,
+                Padding = new Thickness(14, 0, 14, 0),
+                Margin = new Thickness(10, 0, 0, 0),
+                Visibility = Visibility.Collapsed
+            };
+            // Any update found in an earlier opening of the dialog is discarded. Install works
+            // only on the result of a check made in this one.
+            pendingUpdate = null;
+            checkUpdate.Click += async (_, _) =>
+            {
+                updateStatus.Text = Tr("CheckingUpdates");
+                updateStatus.Foreground = Brushes.LightGray;
+                checkUpdate.IsEnabled = false;
+                // The install button is hidden at the start of each check, so a stale result
+                // cannot be installed while the new check runs.
+                installUpdate.Visibility = Visibility.Collapsed;
+                try
+                {
+                    var result = await _updateService.CheckAsync();
+                    // A null Item means no update is available. The message is still shown, but
+                    // the install button stays hidden.
+                    pendingUpdate = result.Item;
+                    updateStatus.Text = result.Message;
+                    updateStatus.Foreground = result.Item == null ? Brushes.LightGray : Brushes.White;
+                    installUpdate.Visibility = result.Item == null ? Visibility.Collapsed : Visibility.Visible;
+                }
+                catch (Exception ex)
+                {
+                    updateStatus.Text = Tr("UpdateError") + ": " + ex.Message;
+                    updateStatus.Foreground = Brushes.OrangeRed;
+                }
+                finally
+                {
+                    checkUpdate.IsEnabled = true;
+                }
+            };
+            installUpdate.Click += async (_, _) =>
+            {
+                if (pendingUpdate == null) return;
+                if (MessageBox.Show(
+                        Trf("UpdateConfirmMessage", _updateService.CurrentVersion, pendingUpdate.Version),
+                        Tr("UpdateConfirmTitle"),
+                        MessageBoxButton.YesNo,
+                        MessageBoxImage.Question) != MessageBoxResult.Yes)
+                {
+                    return;
+                }
+
+                updateStatus.Text = Tr("UpdateDownloading");
+                updateStatus.Foreground = Brushes.LightGray;
+                checkUpdate.IsEnabled = false;
+                installUpdate.IsEnabled = false;
+                try
+                {
+                    // The reported progress value runs from 0 to 1. For example, 0.42 is shown as
+                    // 42%.
+                    var progress = new Progress<double>(value =>
+                    {
+                        updateStatus.Text = Tr("UpdateDownloading") + $" {(value * 100):0}%";
+                    });
+                    var zipPath = await _updateService.DownloadAsync(pendingUpdate, progress);
+                    updateStatus.Text = Tr("UpdateInstalling");
+                    // The pending player UI task is awaited before installing, because
+                    // InstallAndRestart restarts the app and any unfinished work would be lost.
+                    await _playerUiTask;
+                    _updateService.InstallAndRestart(zipPath);
+                    Close();
+                }
+                catch (Exception ex)
+                {
+                    updateStatus.Text = Tr("UpdateError") + ": " + ex.Message;
+                    updateStatus.Foreground = Brushes.OrangeRed;
+                    // After a failed download or install, both buttons are enabled again so the
+                    // user can retry or check again.
+                    checkUpdate.IsEnabled = true;
+                    installUpdate.IsEnabled = true;
+                }
+            };
+            updateButtonsPanel.Children.Add(checkUpdate);
+            updateButtonsPanel.Children.Add(installUpdate);
+            updatePanel.Children.Add(updateButtonsPanel);
+            updateCard.Child = updatePanel;
+            content.Children.Add(updateCard);
+
+            statusText = new TextBlock { Text = string.Empty, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.OrangeRed, Margin = new Thickness(0, 10, 0, 0) };
+            content.Children.Add(statusText);
+
+            var buttons = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                Margin = new Thickness(0, 18, 0, 0)
+            };
+            Grid.SetRow(buttons, 1);
+            outer.Children.Add(buttons);
+
+            var cancel = new Button { Content = Tr("Close").ToUpperInvariant(), Width = 110, Height = 40, Margin = new Thickness(0, 0, 8, 0), IsCancel = true };
+            var save = new Button { Content = Tr("Save").ToUpperInvariant(), Width = 120, Height = 40, IsDefault = true };
+            save.Click += async (_, _) => await SaveSettingsAsync(dialog);
+            cancel.Click += (_, _) => dialog.Close();
+            buttons.Children.Add(cancel);
+            buttons.Children.Add(save);
+
+            dialog.Content = outer;
+            dialog.ShowDialog();
+        }
+
+        private static Border CreateSettingsCard()
+        {
+            return new Border
+            {
+                Background = new SolidColorBrush(Color.FromRgb(18, 26, 30)),
+                BorderBrush = new SolidColorBrush(Color.FromRgb(48, 61, 67)),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(10),
+                Padding = new Thickness(16),
+                Margin = new Thickness(0, 0, 0, 14)
+            };
+        }
+
+        private static TextBlock CreateSettingsTitle(string text)
+        {
+            return new TextBlock
+            {
+                Text = text,
+                FontSize = 18,
+                FontWeight = FontWeights.SemiBold,
+                Foreground = Brushes.White,
+            };
+        }
+
+        private void Logout_Click(object sender, RoutedEventArgs e)
+        {
+            ClearCurrentAccessAndReturnToLogin();
+        }
+
+        /// <summary>
+        /// Clears every piece of per-account state so the next login starts empty. Progress is
+        /// saved first, while _player.CurrentItem still refers to the title being watched.
+        /// </summary>
+        private void ClearCurrentAccessAndReturnToLogin()
+        {
+            SaveCurrentProgress();
+            // The player is cleared before the video view is detached and the session dropped, so
+            // nothing keeps playing after logout.
+            _player.Clear();
+            DetachMainVideoView();
+            _session = null;
+            _availableSessions.Clear();
+            _loginAccesses.Clear();
+            _currentLoginAccess = null;
+            ResetAdultAccess();
+            _categories.Clear();
+            _allMedia.Clear();
+            _filteredMedia.Clear();
+            _seriesEpisodes.Clear();
+            _selectedMedia = null;
+            _selectedEpisode = null;
+            _section = "home";
+
+            AppView.Visibility = Visibility.Collapsed;
+            LoginView.Visibility = Visibility.Visible;
+            AutoLoginOverlay.Visibility = Visibility.Collapsed;
+            PasswordBox.Password = string.Empty;
+            VisiblePasswordBox.Text = string.Empty;
+            // The plain-text password box is hidden again so the next login starts in masked mode.
+            _passwordVisible = false;
+            VisiblePasswordBox.Visibility = Visibility.Collapsed;
+            PasswordBox.Visibility = Visibility.Visible;
+            LoginStatusText.Text = string.Empty;
+            ShowIdle(null);
+            ApplyLanguage();
+        }
+
+        private void PlayPause_Click(object sender, RoutedEventArgs e)
+        {
+            if (_player.IsRecovering || _player.IsBusy) return;
+            _player.TogglePlayPause();
+        }
+
+        private void SeekBack_Click(object sender, RoutedEventArgs e)
+        {
+            if (_player.IsRecovering || _player.IsBusy) return;
+            _player.SeekBackward(_settings.SeekSeconds);
+        }
+
+        private void SeekForward_Click(object sender, RoutedEventArgs e)
+        {
+            if (_player.IsRecovering || _player.IsBusy) return;
+            _player.SeekForward(_settings.SeekSeconds);
+        }
+
+        /// <summary>
+        /// _updatingVolume guards against re-entry if setting the volume raises this event again.
+        /// Moving the slider always unmutes first, so the new level can be heard.
+        /// </summary>
+        private void VolumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (!IsLoaded || _updatingVolume) return;
+            _updatingVolume = true;
+            try
+            {
+                _player.SetMute(false);
+                _player.SetVolume((int)e.NewValue);
+            }
+            finally
+            {
+                _updatingVolume = false;
+            }
+        }
+
+        private void ProgressSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            // _updatingSlider is set while Timer_Tick moves the slider, so timer updates are not
+            // treated as user seeks.
+            if (!IsLoaded || _updatingSlider) return;
+            var duration = _player.DurationMilliseconds;
+            if (duration <= 0) return;
+            // The slider runs from 0 to 100 percent of the duration. For example, 25 on a
+            // 3,600,000 ms title seeks to 900,000 ms.
+            long position = (long)(duration * ProgressSlider.Value / 100.0);
+            _player.SeekTo(position);
+        }
+
+        private void Timer_Tick(object? sender, EventArgs e)
+        {
+            if (!_isFullscreen)
+            {
+                // Outside fullscreen, the live and favorites sections keep the player controls and
+                // the arrow cursor visible at all times.
+                if (_section == "live" || _section == "favorites")
+                {
+                    PlayerControlsPanel.Visibility = Visibility.Visible;
+                    Cursor = System.Windows.Input.Cursors.Arrow;
+                }
+            }
+
+            var position = _player.PositionMilliseconds;
+            var duration = _player.DurationMilliseconds;
+            // Live items have no meaningful duration, so a live label is shown instead of position
+            // and total time.
+            var timeText = _player.CurrentItem?.Type == MediaType.Live
+                ? "● " + Tr("Live")
+                : FormatTime(position) + " / " + FormatTime(duration);
+            TimeText.Text = timeText;
+            if (_isFullscreen)
+                UpdateFullscreenControlsWindow();
+
+            if (duration > 0 && _player.CurrentItem?.Type != MediaType.Live)
+            {
+                // The position is clamped because it can briefly run past the duration near the
+                // end, or be negative before playback starts.
+                var percent = Math.Clamp((double)position / duration * 100.0, 0, 100);
+                _updatingSlider = true;
+                ProgressSlider.Value = percent;
+                _updatingSlider = false;
+            }
+
+            if (_player.CurrentItem != null && _player.CurrentItem.Type != MediaType.Live)
+            {
+                // Progress is saved at most once every 8 seconds during playback, not on every
+                // tick.
+                if ((DateTime.Now - _lastProgressSave).TotalSeconds >= 8)
+                {
+                    SaveCurrentProgress();
+                    _lastProgressSave = DateTime.Now;
+                }
+            }
+        }
+
+        private void SaveCurrentProgress()
+        {
+            var item = _player.CurrentItem;
+            // Live streams and items with an unknown duration are never written to history.
+            // Without a duration there is no way to express progress.
+            if (item == null || item.Type == MediaType.Live) return;
+
+            var duration = _player.DurationMilliseconds;
+            if (duration <= 0) return;
+
+            _historyService.SaveProgress(item, _player.PositionMilliseconds, duration);
+            SaveScopedProgressSnapshot(item);
+
+            var groupKey = BuildContinueWatchingGroupKey(item);
+            // Watching a title again brings its group back into Continue Watching if the user had
+            // hidden it. The UI state is saved only when a hidden key was actually removed.
+            if (GetCurrentHiddenContinueKeys().Remove(groupKey))
+                SavePlayerUiState();
+        }
+
+        private async void Pip_Click(object sender, RoutedEventArgs e)
+        {
+            if (_player.CurrentItem == null || string.IsNullOrWhiteSpace(_player.CurrentUrl))
+                return;
+
+            if (_isPipMode)
+                await ExitInternalPipAsync();
+            else
+                await EnterInternalPipAsync();
+        }
+
+        /// <summary>
+        /// Shrinks the main window into a small always-on-top player in the bottom-right corner of
+        /// the work area. Every window and layout value changed here is saved first, so
+        /// ExitInternalPipAsync can put it back exactly.
+        /// </summary>
+        private async System.Threading.Tasks.Task EnterInternalPipAsync()
+        {
+            if (_isPipMode || _player.CurrentItem == null)
+                return;
+
+            _pipWasFullscreen = _isFullscreen;
+            // Fullscreen is left without restoring the player host, because the player panel is
+            // rebuilt below. _pipWasFullscreen lets the exit path go straight back to fullscreen.
+            if (_isFullscreen)
+                await ExitFullscreenAsync(restorePlayerHost: false);
+
+            _isPipMode = true;
+            _pipOldWindowStyle = WindowStyle;
+            _pipOldWindowState = WindowState;
+            _pipOldResizeMode = ResizeMode;
+            _pipOldTopmost = Topmost;
+            _pipOldLeft = Left;
+            _pipOldTop = Top;
+            _pipOldWidth = Width;
+            _pipOldHeight = Height;
+            _pipOldMinWidth = MinWidth;
+            _pipOldMinHeight = MinHeight;
+            _pipOldBrowserMargin = BrowserView.Margin;
+            _pipOldBrowserContentMargin = BrowserContentGrid.Margin;
+            _pipOldAppTopRowHeight = AppView.RowDefinitions[0].Height;
+            _pipOldBrowserHeaderRowHeight = BrowserView.RowDefinitions[0].Height;
+
+            // Collapsing the header rows to zero height lets the player panel fill the whole small
+            // window. Hiding the controls alone would still leave their rows taking space.
+            AppView.RowDefinitions[0].Height = new GridLength(0);
+            BrowserView.RowDefinitions[0].Height = new GridLength(0);
+
+            TopBar.Visibility = Visibility.Collapsed;
+            BrowserHeader.Visibility = Visibility.Collapsed;
+            CategoriesPanel.Visibility = Visibility.Collapsed;
+            MediaPanel.Visibility = Visibility.Collapsed;
+            HomeView.Visibility = Visibility.Collapsed;
+            DetailsView.Visibility = Visibility.Collapsed;
+            SimpleView.Visibility = Visibility.Collapsed;
+            BrowserView.Visibility = Visibility.Visible;
+            BrowserView.Margin = new Thickness(0);
+            BrowserContentGrid.Margin = new Thickness(0);
+            // The player panel normally sits in column 2 only. Spanning all three columns from 0
+            // makes it cover the browser area while in PiP.
+            Grid.SetColumn(PlayerPanel, 0);
+            Grid.SetColumnSpan(PlayerPanel, 3);
+            PlayerPanel.Margin = new Thickness(0);
+            PlayerPanel.CornerRadius = new CornerRadius(0);
+            PlayerPanel.Visibility = Visibility.Visible;
+            PlayerInfoPanel.Visibility = Visibility.Collapsed;
+            PlayerControlsPanel.Visibility = Visibility.Visible;
+
+            PipButton.Content = "↩ " + Tr("Return");
+            PipDragHandle.Visibility = Visibility.Visible;
+            // The state is reset to Normal before the size and position are set. Width, Height,
+            // Left and Top would not take effect on a maximized window.
+            WindowState = WindowState.Normal;
+            WindowStyle = WindowStyle.None;
+            ResizeMode = ResizeMode.CanResize;
+            Topmost = true;
+            MinWidth = 360;
+            MinHeight = 220;
+            Width = 540;
+            Height = 360;
+            var workArea = SystemParameters.WorkArea;
+            // This keeps an 18 px gap from the bottom-right corner of the work area. Math.Max
+            // stops the window going past the left or top edge when the work area is smaller than
+            // the window. For example, with a 1920x1040 work area and a 540x360 window, Left =
+            // 1362 and Top = 662.
+            Left = Math.Max(workArea.Left, workArea.Right - Width - 18);
+            Top = Math.Max(workArea.Top, workArea.Bottom - Height - 18);
+            Activate();
+        }
+
+        private void PipDragHandle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (!_isPipMode || e.ChangedButton != MouseButton.Left)
+                return;
+
+            // DragMove throws if the left button is no longer pressed when it runs. That case is
+            // ignored so a quick click does not crash the window.
+            try
+            {
+                DragMove();
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Undoes EnterInternalPipAsync using the saved values. It then either returns to
+        /// fullscreen, shows the docked player again, or opens fullscreen for on-demand titles.
+        /// </summary>
+        private async System.Threading.Tasks.Task ExitInternalPipAsync()
+        {
+            if (!_isPipMode)
+                return;
+
+            _isPipMode = false;
+            // The state is set to Normal while the old size and position are restored. The saved
+            // state, which may be Maximized, is applied only at the end so it sits on top of the
+            // restored bounds.
+            WindowState = WindowState.Normal;
+            WindowStyle = _pipOldWindowStyle;
+            ResizeMode = _pipOldResizeMode;
+            Topmost = _pipOldTopmost;
+            MinWidth = _pipOldMinWidth;
+            MinHeight = _pipOldMinHeight;
+            Width = _pipOldWidth;
+            Height = _pipOldHeight;
+            Left = _pipOldLeft;
+            Top = _pipOldTop;
+            AppView.RowDefinitions[0].Height = _pipOldAppTopRowHeight;
+            BrowserView.RowDefinitions[0].Height = _pipOldBrowserHeaderRowHeight;
+            TopBar.Visibility = Visibility.Visible;
+            BrowserHeader.Visibility = Visibility.Visible;
+            CategoriesPanel.Visibility = Visibility.Visible;
+            MediaPanel.Visibility = Visibility.Visible;
+            BrowserView.Margin = _pipOldBrowserMargin;
+            BrowserContentGrid.Margin = _pipOldBrowserContentMargin;
+            Grid.SetColumn(PlayerPanel, 2);
+            Grid.SetColumnSpan(PlayerPanel, 1);
+            PlayerPanel.Margin = new Thickness(0);
+            PlayerPanel.CornerRadius = new CornerRadius(12);
+            PlayerInfoPanel.Visibility = Visibility.Visible;
+            PlayerControlsPanel.Visibility = Visibility.Visible;
+            PipButton.Content = "PIP";
+            PipDragHandle.Visibility = Visibility.Collapsed;
+            WindowState = _pipOldWindowState;
+
+            // This lets the restored layout render before fullscreen is re-entered or the player
+            // host is reattached.
+            await Dispatcher.Yield(DispatcherPriority.Render);
+
+            // The flag is cleared on both branches, so a later PiP session never inherits an old
+            // fullscreen state.
+            if (_pipWasFullscreen && _player.CurrentItem != null)
+            {
+                _pipWasFullscreen = false;
+                EnterFullscreen(useExistingPlayerHost: true);
+            }
+            else
+            {
+                _pipWasFullscreen = false;
+                if (_section == "live" || _section == "favorites")
+                {
+                    BrowserView.Visibility = Visibility.Visible;
+                    PlayerPanel.Visibility = Visibility.Visible;
+                }
+                else if (_player.CurrentItem != null && _player.CurrentItem.Type != MediaType.Live)
+                {
+                    // Outside the live and favorites sections there is no docked player panel.
+                    // On-demand playback therefore continues in fullscreen with a new player host.
+                    EnterFullscreen(useExistingPlayerHost: false);
+                }
+            }
+        }
+    }
+}
