@@ -119,7 +119,10 @@ public sealed class UpdateService
         }
     }
 
-    public async Task<string> DownloadAsync(UpdateManifest manifest)
+    /// <summary>
+    /// Reports the share of the body read so far, from 0 to 1, when the server sends its length.
+    /// </summary>
+    public async Task<string> DownloadAsync(UpdateManifest manifest, IProgress<double>? progress = null)
     {
         if (string.IsNullOrWhiteSpace(manifest.DownloadUrl))
         {
@@ -139,10 +142,23 @@ public sealed class UpdateService
 
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
-        using var response = await _http.SendAsync(request);
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
 
-        var bytes = await response.Content.ReadAsByteArrayAsync();
+        var total = response.Content.Headers.ContentLength ?? 0;
+        using var buffer = new MemoryStream();
+        await using (var body = await response.Content.ReadAsStreamAsync())
+        {
+            var chunk = new byte[81920];
+            int read;
+            while ((read = await body.ReadAsync(chunk)) > 0)
+            {
+                buffer.Write(chunk, 0, read);
+                if (total > 0) progress?.Report((double)buffer.Length / total);
+            }
+        }
+
+        var bytes = buffer.ToArray();
         await File.WriteAllBytesAsync(path, bytes);
 
         if (!string.IsNullOrWhiteSpace(manifest.Sha256))
@@ -185,6 +201,19 @@ public sealed class UpdateService
 
         Process.Start(startInfo);
         return true;
+    }
+
+    /// <summary>
+    /// Starts the downloaded installer silently and shuts the app down so it can be replaced.
+    /// </summary>
+    public void InstallAndRestart(string path)
+    {
+        if (!LaunchInstaller(path, true))
+        {
+            throw new InvalidOperationException("Nao foi possivel iniciar o instalador da atualizacao.");
+        }
+
+        System.Windows.Application.Current?.Shutdown();
     }
 
     private static UpdateManifest? ParseManifest(string json)

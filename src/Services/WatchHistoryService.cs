@@ -31,7 +31,7 @@ public sealed class WatchHistoryService
     public void SaveProgress(MediaItem item, long positionMilliseconds, long durationMilliseconds)
     {
         // Live channels have no resume point and are never recorded.
-        if (item.Type == MediaType.LiveTv)
+        if (item.Type == MediaType.Live)
         {
             return;
         }
