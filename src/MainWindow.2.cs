@@ -11,6 +11,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using MeltaLin.Models;
 using MeltaLin.Services;
+using static MeltaLin.Services.XtreamService;
 
 namespace MeltaLin
 {
@@ -105,6 +106,48 @@ namespace MeltaLin
             if (_currentCardPage >= TotalCardPages) return;
             _currentCardPage++;
             RefreshCardsPage();
+        }
+
+        private void ApplyLanguage()
+        {
+            var language = _userPreferences.Language;
+            LocalizationService.ApplyToVisualTree(this, language);
+            // Before the window is shown its template is not applied, so its content is not yet
+            // below it in the visual tree.
+            if (!IsLoaded)
+                LocalizationService.ApplyToVisualTree(Content as DependencyObject, language);
+            if (_fullscreenControlsWindow != null)
+                LocalizationService.ApplyToVisualTree(_fullscreenControlsWindow, language);
+
+            // Texts the code sets are written again in the new language.
+            UpdateSearchPlaceholder();
+            RefreshFavoriteButtons();
+            var sectionTitle = _section switch
+            {
+                "live" => Tr("Channels"),
+                "movie" => Tr("Movies"),
+                "series" => Tr("Series"),
+                "favorites" => Tr("Favorites"),
+                _ => string.Empty
+            };
+            BrowserTitleText.Text = sectionTitle;
+            PageTitleText.Text = DetailsView.Visibility == Visibility.Visible && _selectedMedia != null
+                ? Tr(_selectedMedia.Type == MediaType.Movie ? "FilmDetails" : "SeriesDetails")
+                : sectionTitle;
+            PageInfoText.Text = $"{Tr("Page")} {_currentCardPage} {Tr("Of")} {TotalCardPages}";
+            ApplyLanguageToDynamicTemplates();
+        }
+
+        private void ApplyLanguageToDynamicTemplates()
+        {
+            // Item containers exist only after layout, so the walk waits until it has run.
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() =>
+            {
+                var language = _userPreferences.Language;
+                LocalizationService.ApplyToVisualTree(CategoryList, language);
+                LocalizationService.ApplyToVisualTree(MediaList, language);
+                LocalizationService.ApplyToVisualTree(MediaCardsItems, language);
+            }));
         }
 
         private async void MediaCard_Click(object sender, RoutedEventArgs e)
@@ -329,6 +372,14 @@ namespace MeltaLin
             _selectedEpisode = null;
         }
 
+        private static int ParseEpisodeNumber(string? value)
+        {
+            // Episode numbers that are not whole numbers sort after all numbered ones.
+            return int.TryParse(value?.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var number)
+                ? number
+                : int.MaxValue;
+        }
+
         private void EpisodeList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             _selectedEpisode = EpisodeList.SelectedItem as EpisodeItem;
@@ -444,6 +495,44 @@ namespace MeltaLin
                  try { MainVideoView.Visibility = Visibility.Collapsed; } catch { }
                 LoadingText.Text = Tr("ChannelSlow");
             }
+        }
+
+        private void ShowIdle(string? message)
+        {
+            LoadingOverlay.Visibility = Visibility.Collapsed;
+            IdleText.Text = string.IsNullOrWhiteSpace(message) ? Tr("SelectContent") : message;
+            IdleOverlay.Visibility = Visibility.Visible;
+        }
+
+        private void ShowLoading(string message)
+        {
+            IdleOverlay.Visibility = Visibility.Collapsed;
+            LoadingText.Text = message;
+            LoadingOverlay.Visibility = Visibility.Visible;
+        }
+
+        private void ShowVodTransitionCover(string message)
+        {
+            VodTransitionText.Text = message;
+            VodTransitionCover.Visibility = Visibility.Visible;
+        }
+
+        private void HideVodTransitionCover()
+        {
+            VodTransitionCover.Visibility = Visibility.Collapsed;
+        }
+
+        private void AttachMainVideoView()
+        {
+            if (!ReferenceEquals(MainVideoView.MediaPlayer, _player.MediaPlayer))
+                MainVideoView.MediaPlayer = _player.MediaPlayer;
+            MainVideoView.Visibility = Visibility.Visible;
+        }
+
+        private void DetachMainVideoView()
+        {
+            MainVideoView.MediaPlayer = null;
+            MainVideoView.Visibility = Visibility.Collapsed;
         }
 
         private async void DetailsWatch_Click(object sender, RoutedEventArgs e)
@@ -687,6 +776,40 @@ namespace MeltaLin
                 if (duration <= 0 || _player.CurrentItem?.Type == MediaType.Live) return;
                 _player.SeekTo((long)(duration * percent / 100.0));
             };
+        }
+
+        private void RefreshContinueWatching()
+        {
+            var hidden = GetCurrentHiddenContinueKeys();
+            // Newest first, and one entry per movie or series: the newest of its group.
+            var entries = GetScopedContinueWatching()
+                .Where(x => !hidden.Contains(BuildContinueWatchingGroupKey(x)))
+                .OrderByDescending(x => x.UpdatedAt)
+                .GroupBy(x => BuildContinueWatchingGroupKey(x), StringComparer.OrdinalIgnoreCase)
+                .Select(g => g.First())
+                .ToList();
+
+            ContinueWatchingItems.ItemsSource = entries;
+            ContinueWatchingPanel.Visibility = entries.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private async void ContinueWatchingItem_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button button) return;
+            if (button.Tag is not WatchProgress entry) return;
+            var section = entry.Type == MediaType.Series ? "series" : "movie";
+            // The section opens on its "continue" category.
+            _playerUiState.LastCategoryBySection[section] = "continue";
+            await OpenSectionAsync(section);
+        }
+
+        private void HideContinueWatching_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button button) return;
+            if (button.Tag is not WatchProgress entry) return;
+            GetCurrentHiddenContinueKeys().Add(BuildContinueWatchingGroupKey(entry));
+            SavePlayerUiState();
+            RefreshContinueWatching();
         }
     }
 }

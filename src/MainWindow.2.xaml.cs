@@ -1,13 +1,17 @@
 using LibVLCSharp.Shared;
-using MeltaLin.Configuration;
 using MeltaLin.Models;
 using MeltaLin.Services;
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -17,6 +21,30 @@ namespace MeltaLin
 {
     public partial class MainWindow : Window
     {
+        private ComboBox languageBox = null!;
+        private CheckBox parentalEnabled = null!;
+        private PasswordBox currentPin = null!;
+        private PasswordBox newPin = null!;
+        private PasswordBox confirmPin = null!;
+        private TextBlock updateStatus = null!;
+        private Button checkUpdate = null!;
+        private Button installUpdate = null!;
+        private UpdateManifest? pendingUpdate;
+        private TextBlock statusText = null!;
+
+        // True while adult content may be shown: parental control is off, or the PIN was typed in
+        // the section in use (_adultUnlockedSection).
+        private bool _adultUnlocked;
+        private string? _adultUnlockedSection;
+        // Adult category ids of each loaded section ("live", "movie", "series").
+        private readonly Dictionary<string, HashSet<string>> _adultCategoryIds = new();
+
+        // Words are matched on the lower-case name with accents removed, so "PORNÔ" and
+        // "Érotique" match too; "+18" and "18+" may stand inside brackets.
+        private static readonly Regex AdultCategoryNamePattern = new(
+            @"\b(adults?|adult[aeo]s?|xxx|porn\w*|erot\w*)\b|\+\s?18\b|\b18\s?\+",
+            RegexOptions.CultureInvariant);
+
         /// <summary>
         /// Builds the modal settings dialog in code. It covers language, parental PIN and app
         /// updates; changes are applied only through Save, via SaveSettingsAsync.
@@ -156,7 +184,7 @@ namespace MeltaLin
             pendingUpdate = null;
             checkUpdate.Click += async (_, _) =>
             {
-                updateStatus.Text = Tr("CheckingUpdates");
+                updateStatus.Text = Tr("CheckingUpdate");
                 updateStatus.Foreground = Brushes.LightGray;
                 checkUpdate.IsEnabled = false;
                 // The install button is hidden at the start of each check, so a stale result
@@ -165,12 +193,13 @@ namespace MeltaLin
                 try
                 {
                     var result = await _updateService.CheckAsync();
-                    // A null Item means no update is available. The message is still shown, but
-                    // the install button stays hidden.
-                    pendingUpdate = result.Item;
-                    updateStatus.Text = result.Message;
-                    updateStatus.Foreground = result.Item == null ? Brushes.LightGray : Brushes.White;
-                    installUpdate.Visibility = result.Item == null ? Visibility.Collapsed : Visibility.Visible;
+                    // A null pending update means none is available. The message is still shown,
+                    // but the install button stays hidden.
+                    pendingUpdate = result.UpdateAvailable ? result.Manifest : null;
+                    updateStatus.Text = !result.Success ? Tr("UpdateError") + ": " + result.Error
+                        : pendingUpdate == null ? Tr("UpToDate") : Tr("UpdateAvailable") + ": " + pendingUpdate.Version;
+                    updateStatus.Foreground = pendingUpdate == null ? Brushes.LightGray : Brushes.White;
+                    installUpdate.Visibility = pendingUpdate == null ? Visibility.Collapsed : Visibility.Visible;
                 }
                 catch (Exception ex)
                 {
@@ -194,7 +223,7 @@ namespace MeltaLin
                     return;
                 }
 
-                updateStatus.Text = Tr("UpdateDownloading");
+                updateStatus.Text = Tr("DownloadingUpdate");
                 updateStatus.Foreground = Brushes.LightGray;
                 checkUpdate.IsEnabled = false;
                 installUpdate.IsEnabled = false;
@@ -204,7 +233,7 @@ namespace MeltaLin
                     // 42%.
                     var progress = new Progress<double>(value =>
                     {
-                        updateStatus.Text = Tr("UpdateDownloading") + $" {(value * 100):0}%";
+                        updateStatus.Text = Tr("DownloadingUpdate") + $" {(value * 100):0}%";
                     });
                     var zipPath = await _updateService.DownloadAsync(pendingUpdate, progress);
                     updateStatus.Text = Tr("UpdateInstalling");
@@ -253,6 +282,57 @@ namespace MeltaLin
             dialog.ShowDialog();
         }
 
+        /// <summary>
+        /// Saves the settings dialog. Turning parental control on or off, or setting a new PIN,
+        /// needs the current PIN; a new PIN has 4 to 8 digits and is typed twice alike. The dialog
+        /// stays open and shows the result in statusText.
+        /// </summary>
+        private async Task SaveSettingsAsync(Window dialog)
+        {
+            statusText.Foreground = Brushes.OrangeRed;
+            var language = (languageBox.SelectedItem as ComboBoxItem)?.Tag as string ?? _userPreferences.Language;
+            var parentalOn = parentalEnabled.IsChecked == true;
+            var changesPin = newPin.Password.Length > 0 || confirmPin.Password.Length > 0;
+
+            if ((parentalOn != _userPreferences.ParentalControlEnabled || changesPin) &&
+                !_userPreferencesService.VerifyPin(_userPreferences, currentPin.Password))
+            {
+                statusText.Text = Tr("CurrentPinRequired");
+                return;
+            }
+
+            if (changesPin)
+            {
+                if (newPin.Password.Length is < 4 or > 8 || !newPin.Password.All(char.IsAsciiDigit))
+                {
+                    statusText.Text = Tr("InvalidNewPin");
+                    return;
+                }
+
+                if (newPin.Password != confirmPin.Password)
+                {
+                    statusText.Text = Tr("PinsMismatch");
+                    return;
+                }
+
+                _userPreferencesService.SetPin(_userPreferences, newPin.Password);
+            }
+
+            _userPreferences.Language = language;
+            _userPreferences.ParentalControlEnabled = parentalOn;
+            await Task.Run(() => _userPreferencesService.Save(_userPreferences));
+
+            // The PIN boxes are emptied so a second Save does not ask for the PIN again.
+            currentPin.Clear();
+            newPin.Clear();
+            confirmPin.Clear();
+            RefreshAdultLockState();
+            ApplyLanguage();
+            LocalizationService.ApplyToVisualTree(dialog, _userPreferences.Language);
+            statusText.Text = Tr("SettingsSaved");
+            statusText.Foreground = new SolidColorBrush(Color.FromRgb(0, 255, 110));
+        }
+
         private static Border CreateSettingsCard()
         {
             return new Border
@@ -275,6 +355,240 @@ namespace MeltaLin
                 FontWeight = FontWeights.SemiBold,
                 Foreground = Brushes.White,
             };
+        }
+
+        /// <summary>
+        /// Dark ComboBox template for the dialogs: a toggle button covering the whole box opens the
+        /// drop-down, the selected item is shown over it, and PART_Popup lists the items.
+        /// </summary>
+        private static ControlTemplate CreateCydatorComboBoxTemplate()
+        {
+            var arrow = Geometry.Parse("M 0 0 L 4 4 L 8 0 Z");
+            arrow.Freeze();
+
+            var toggleTemplate = new ControlTemplate(typeof(ToggleButton));
+            var toggleRoot = new FrameworkElementFactory(typeof(Grid));
+            var toggleBorder = new FrameworkElementFactory(typeof(Border));
+            toggleBorder.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            toggleBorder.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+            toggleBorder.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+            toggleBorder.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+            toggleRoot.AppendChild(toggleBorder);
+            var toggleArrow = new FrameworkElementFactory(typeof(System.Windows.Shapes.Path));
+            toggleArrow.SetValue(System.Windows.Shapes.Path.DataProperty, arrow);
+            toggleArrow.SetValue(System.Windows.Shapes.Shape.FillProperty, Brushes.White);
+            toggleArrow.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Right);
+            toggleArrow.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            toggleArrow.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 12, 0));
+            toggleRoot.AppendChild(toggleArrow);
+            toggleTemplate.VisualTree = toggleRoot;
+
+            var template = new ControlTemplate(typeof(ComboBox));
+            var root = new FrameworkElementFactory(typeof(Grid));
+            root.SetValue(UIElement.SnapsToDevicePixelsProperty, true);
+
+            var toggle = new FrameworkElementFactory(typeof(ToggleButton));
+            toggle.SetValue(Control.TemplateProperty, toggleTemplate);
+            toggle.SetValue(UIElement.FocusableProperty, false);
+            toggle.SetValue(ButtonBase.ClickModeProperty, ClickMode.Press);
+            toggle.SetValue(Control.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            toggle.SetValue(Control.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+            toggle.SetValue(Control.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+            toggle.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(ComboBox.IsDropDownOpen))
+            {
+                RelativeSource = RelativeSource.TemplatedParent,
+                Mode = BindingMode.TwoWay
+            });
+            root.AppendChild(toggle);
+
+            var selection = new FrameworkElementFactory(typeof(ContentPresenter));
+            selection.SetValue(ContentPresenter.ContentProperty, new TemplateBindingExtension(ComboBox.SelectionBoxItemProperty));
+            selection.SetValue(ContentPresenter.ContentTemplateProperty, new TemplateBindingExtension(ComboBox.SelectionBoxItemTemplateProperty));
+            selection.SetValue(ContentPresenter.ContentStringFormatProperty, new TemplateBindingExtension(ComboBox.SelectionBoxItemStringFormatProperty));
+            selection.SetValue(FrameworkElement.MarginProperty, new TemplateBindingExtension(Control.PaddingProperty));
+            selection.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
+            selection.SetValue(FrameworkElement.VerticalAlignmentProperty, new TemplateBindingExtension(Control.VerticalContentAlignmentProperty));
+            selection.SetValue(UIElement.IsHitTestVisibleProperty, false);
+            root.AppendChild(selection);
+
+            var popup = new FrameworkElementFactory(typeof(Popup), "PART_Popup");
+            popup.SetValue(Popup.PlacementProperty, PlacementMode.Bottom);
+            popup.SetValue(Popup.AllowsTransparencyProperty, true);
+            popup.SetValue(UIElement.FocusableProperty, false);
+            popup.SetBinding(Popup.IsOpenProperty, new Binding(nameof(ComboBox.IsDropDownOpen))
+            {
+                RelativeSource = RelativeSource.TemplatedParent,
+                Mode = BindingMode.TwoWay
+            });
+            var dropDown = new FrameworkElementFactory(typeof(Border));
+            dropDown.SetValue(Border.BackgroundProperty, new SolidColorBrush(Color.FromRgb(20, 30, 36)));
+            dropDown.SetValue(Border.BorderBrushProperty, new SolidColorBrush(Color.FromRgb(67, 83, 92)));
+            dropDown.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+            dropDown.SetValue(FrameworkElement.MaxHeightProperty, new TemplateBindingExtension(ComboBox.MaxDropDownHeightProperty));
+            dropDown.SetBinding(FrameworkElement.MinWidthProperty, new Binding(nameof(FrameworkElement.ActualWidth))
+            {
+                RelativeSource = RelativeSource.TemplatedParent
+            });
+            var scroller = new FrameworkElementFactory(typeof(ScrollViewer));
+            scroller.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+            var items = new FrameworkElementFactory(typeof(ItemsPresenter));
+            items.SetValue(KeyboardNavigation.DirectionalNavigationProperty, KeyboardNavigationMode.Contained);
+            scroller.AppendChild(items);
+            dropDown.AppendChild(scroller);
+            popup.AppendChild(dropDown);
+            root.AppendChild(popup);
+
+            template.VisualTree = root;
+            return template;
+        }
+
+        /// <summary>
+        /// A category is adult when its name holds one of the usual words of the four languages:
+        /// adult/adults, adulto(s)/adulta(s), adulte(s), xxx, +18 or 18+, a word starting with
+        /// "porn" or "erot". Case and accents are ignored and only whole words count.
+        /// </summary>
+        private static bool IsAdultCategoryName(string? name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return false;
+            var plain = string.Concat(name.Normalize(NormalizationForm.FormD)
+                .Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark));
+            return AdultCategoryNamePattern.IsMatch(plain.ToLowerInvariant());
+        }
+
+        /// <summary>
+        /// Remembers the adult category ids of a freshly loaded section and marks its items, so a
+        /// copy kept in favourites stays protected.
+        /// </summary>
+        private void RegisterAdultContent(string section, List<CategoryItem> categories, List<MediaItem> media)
+        {
+            var ids = categories
+                .Where(category => IsAdultCategoryName(category.Name))
+                .Select(category => category.Id)
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
+            _adultCategoryIds[section] = ids;
+            foreach (var item in media)
+                item.IsAdult = ids.Contains(item.CategoryId);
+        }
+
+        private bool IsAdultMedia(MediaItem item)
+        {
+            if (item.IsAdult) return true;
+            var section = item.Type switch
+            {
+                MediaType.Live => "live",
+                MediaType.Movie => "movie",
+                _ => "series"
+            };
+            return _adultCategoryIds.TryGetValue(section, out var ids) && ids.Contains(item.CategoryId);
+        }
+
+        private bool EnsureAdultAccess(MediaItem item)
+        {
+            if (!_userPreferences.ParentalControlEnabled || _adultUnlocked || !IsAdultMedia(item)) return true;
+            return RequestAdultAccess();
+        }
+
+        /// <summary>
+        /// Asks for the parental PIN in a modal dialog. A wrong PIN keeps the dialog open; the right
+        /// one unlocks adult content until the current section is left.
+        /// </summary>
+        private bool RequestAdultAccess()
+        {
+            var dialog = new Window
+            {
+                Title = Tr("ProtectedContent"),
+                Width = 440,
+                SizeToContent = SizeToContent.Height,
+                Owner = this,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                ResizeMode = ResizeMode.NoResize,
+                Background = new SolidColorBrush(Color.FromRgb(10, 15, 18)),
+                Foreground = Brushes.White,
+                ShowInTaskbar = false
+            };
+            ApplyDialogControlTheme(dialog);
+
+            var content = new StackPanel { Margin = new Thickness(24) };
+            content.Children.Add(new TextBlock
+            {
+                Text = Tr("ProtectedContent"),
+                FontSize = 20,
+                FontWeight = FontWeights.Bold,
+                Foreground = new SolidColorBrush(Color.FromRgb(0, 255, 110)),
+                Margin = new Thickness(0, 0, 0, 12)
+            });
+            content.Children.Add(new TextBlock { Text = Tr("AdultPinPrompt"), TextWrapping = TextWrapping.Wrap, Foreground = Brushes.LightGray });
+            var pinBox = new PasswordBox { MaxLength = 8, Height = 38, FontSize = 16, Margin = new Thickness(0, 12, 0, 0) };
+            content.Children.Add(pinBox);
+            var error = new TextBlock { Text = string.Empty, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.OrangeRed, Margin = new Thickness(0, 8, 0, 0) };
+            content.Children.Add(error);
+
+            var buttons = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                Margin = new Thickness(0, 16, 0, 0)
+            };
+            var cancel = new Button { Content = Tr("Cancel"), Width = 110, Height = 40, Margin = new Thickness(0, 0, 8, 0), IsCancel = true };
+            var unlock = new Button { Content = Tr("Unlock"), Width = 120, Height = 40, IsDefault = true };
+            unlock.Click += (_, _) =>
+            {
+                if (_userPreferencesService.VerifyPin(_userPreferences, pinBox.Password))
+                {
+                    dialog.DialogResult = true;
+                    return;
+                }
+
+                error.Text = Tr("WrongPin");
+                pinBox.Clear();
+                pinBox.Focus();
+            };
+            buttons.Children.Add(cancel);
+            buttons.Children.Add(unlock);
+            content.Children.Add(buttons);
+
+            dialog.Content = content;
+            dialog.Loaded += (_, _) => pinBox.Focus();
+            if (dialog.ShowDialog() != true) return false;
+
+            _adultUnlockedSection = _section;
+            _adultUnlocked = true;
+            return true;
+        }
+
+        /// <summary>
+        /// Entering another section than the one unlocked locks adult content again.
+        /// </summary>
+        private void MarkAdultSectionEntered()
+        {
+            if (_adultUnlockedSection != _section) _adultUnlockedSection = null;
+            RefreshAdultLockState();
+        }
+
+        private void MarkAdultSectionLeft()
+        {
+            _adultUnlockedSection = null;
+            RefreshAdultLockState();
+        }
+
+        /// <summary>
+        /// With parental control off nothing is locked; otherwise only a PIN typed in the current
+        /// section unlocks.
+        /// </summary>
+        private void RefreshAdultLockState()
+        {
+            _adultUnlocked = !_userPreferences.ParentalControlEnabled || _adultUnlockedSection != null;
+        }
+
+        /// <summary>
+        /// Sign-in and sign-out lock adult content again and forget the previous catalogues' adult
+        /// categories.
+        /// </summary>
+        private void ResetAdultAccess()
+        {
+            _adultUnlockedSection = null;
+            _adultCategoryIds.Clear();
+            RefreshAdultLockState();
         }
 
         private void Logout_Click(object sender, RoutedEventArgs e)
@@ -592,7 +906,7 @@ namespace MeltaLin
             if (_pipWasFullscreen && _player.CurrentItem != null)
             {
                 _pipWasFullscreen = false;
-                EnterFullscreen(useExistingPlayerHost: true);
+                EnterFullscreen(preserveReturnState: true);
             }
             else
             {
@@ -606,7 +920,7 @@ namespace MeltaLin
                 {
                     // Outside the live and favorites sections there is no docked player panel.
                     // On-demand playback therefore continues in fullscreen with a new player host.
-                    EnterFullscreen(useExistingPlayerHost: false);
+                    EnterFullscreen(preserveReturnState: false);
                 }
             }
         }

@@ -25,6 +25,164 @@ namespace MeltaLin;
 
 public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 {
+	private const int CardsPerPage = 12;
+
+	private static readonly string PlayerUiStatePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MeltaLin", "player-ui-state.json");
+
+	private readonly SettingsService _settingsService = new SettingsService();
+	private readonly UserPreferencesService _userPreferencesService = new UserPreferencesService();
+	private readonly PanelService _panelService = new PanelService();
+	private readonly XtreamService _xtreamService = new XtreamService();
+	private readonly WatchHistoryService _historyService = new WatchHistoryService();
+	private readonly FavoritesService _favoritesService = new FavoritesService();
+	private readonly UpdateService _updateService = new UpdateService();
+	private readonly PlayerService _player;
+	private readonly System.Windows.Threading.DispatcherTimer _timer;
+	private AppSettings _settings;
+	private UserPreferences _userPreferences;
+	private PlayerUiState _playerUiState;
+	private Task _playerUiTask = Task.CompletedTask;
+	private UserSession? _session;
+	private readonly List<LoginAccessProfile> _loginAccesses = new List<LoginAccessProfile>();
+	private LoginAccessProfile? _currentLoginAccess;
+	private readonly List<UserSession> _availableSessions = new List<UserSession>();
+	private string _section = "home";
+	private List<CategoryItem> _categories = new List<CategoryItem>();
+	private List<MediaItem> _allMedia = new List<MediaItem>();
+	private List<MediaItem> _filteredMedia = new List<MediaItem>();
+	private readonly List<EpisodeItem> _seriesEpisodes = new List<EpisodeItem>();
+	private MediaItem? _selectedMedia;
+	private EpisodeItem? _selectedEpisode;
+	private readonly Dictionary<string, List<CategoryItem>> _sectionCategoriesCache = new Dictionary<string, List<CategoryItem>>();
+	private readonly Dictionary<string, List<MediaItem>> _sectionMediaCache = new Dictionary<string, List<MediaItem>>();
+	private int _currentCardPage = 1;
+	private int _playRequestNumber;
+	private int _lastAllowedCategoryIndex;
+	private DateTime _lastProgressSave;
+	private string? _lastUpdateNotificationVersion;
+	private bool _syncingPasswordVisibility;
+	private bool _passwordVisible;
+	private bool _automaticUpdateRunning;
+	private bool _catalogRefreshRunning;
+	private bool _changingCategorySelection;
+	private bool _suppressLiveAutoPlayOnSelection;
+	private bool _startingVodPlayback;
+	private bool _serverSwitchTransitionPending;
+	private bool _switchingServer;
+	private bool _updatingSlider;
+	private bool _updatingVolume;
+	private bool _returnToDetailsAfterFullscreen;
+	private bool _returnToHomeAfterFullscreen;
+	private bool _isPipMode;
+	private bool _pipWasFullscreen;
+	private WindowStyle _pipOldWindowStyle;
+	private WindowState _pipOldWindowState;
+	private ResizeMode _pipOldResizeMode;
+	private bool _pipOldTopmost;
+	private double _pipOldLeft;
+	private double _pipOldTop;
+	private double _pipOldWidth;
+	private double _pipOldHeight;
+	private double _pipOldMinWidth;
+	private double _pipOldMinHeight;
+	private Thickness _pipOldBrowserMargin;
+	private Thickness _pipOldBrowserContentMargin;
+	private GridLength _pipOldAppTopRowHeight;
+	private GridLength _pipOldBrowserHeaderRowHeight;
+
+	public MainWindow()
+	{
+		InitializeComponent();
+		_settings = _settingsService.Load();
+		_userPreferences = _userPreferencesService.Load();
+		try
+		{
+			_playerUiState = JsonSerializer.Deserialize<PlayerUiState>(System.IO.File.ReadAllText(PlayerUiStatePath)) ?? new PlayerUiState();
+		}
+		catch
+		{
+			_playerUiState = new PlayerUiState();
+		}
+		_player = new PlayerService(_settings);
+		_player.PlaybackStarted += generation => Dispatcher.BeginInvoke(new Action(() =>
+		{
+			if (generation == _player.CurrentPlaybackGeneration)
+			{
+				LoadingOverlay.Visibility = Visibility.Collapsed;
+				HideVodTransitionCover();
+			}
+		}));
+		_player.PlaybackFailed += generation => Dispatcher.BeginInvoke(new Action(() =>
+		{
+			if (generation == _player.CurrentPlaybackGeneration)
+			{
+				HideVodTransitionCover();
+				ShowIdle(Tr(_player.CurrentItem?.Type == MediaType.Live ? "ChannelUnavailable" : "ContentUnavailable"));
+			}
+		}));
+		_timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+		_timer.Tick += Timer_Tick;
+		_timer.Start();
+		_fullscreenMouseTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+		_fullscreenMouseTimer.Tick += FullscreenMouseTimer_Tick;
+		_fullscreenControlsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+		_fullscreenControlsTimer.Tick += FullscreenControlsTimer_Tick;
+		VolumeSlider.Value = _settings.DefaultVolume;
+		ApplyLanguage();
+		Loaded += MainWindow_Loaded;
+		Closing += MainWindow_Closing;
+	}
+
+	private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+	{
+		(string Username, string Password)? lastLogin = _userPreferencesService.ReadLastLogin(_userPreferences);
+		if (lastLogin.HasValue)
+		{
+			AutoLoginOverlay.Visibility = Visibility.Visible;
+			UsernameBox.Text = lastLogin.Value.Username;
+			PasswordBox.Password = lastLogin.Value.Password;
+			try
+			{
+				await DoLoginAsync();
+			}
+			finally
+			{
+				AutoLoginOverlay.Visibility = Visibility.Collapsed;
+			}
+		}
+		await NotifyUpdateIfAvailableAsync();
+	}
+
+	private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+	{
+		SaveCurrentProgress();
+		SavePlayerUiState();
+		_playerUiTask.Wait();
+		StopFullscreenMouseHook();
+		UnregisterMessageHook();
+		_timer.Stop();
+		_fullscreenMouseTimer.Stop();
+		_fullscreenControlsTimer.Stop();
+		_fullscreenControlsWindow?.Close();
+		_player.Dispose();
+	}
+
+	private string Tr(string key)
+	{
+		return LocalizationService.T(_userPreferences.Language, key);
+	}
+
+	private string Trf(string key, params object[] args)
+	{
+		return string.Format(CultureInfo.CurrentCulture, Tr(key), args);
+	}
+
+	private static string FormatTime(long milliseconds)
+	{
+		TimeSpan time = TimeSpan.FromMilliseconds(Math.Max(0L, milliseconds));
+		return time.TotalHours >= 1.0 ? $"{(int)time.TotalHours}:{time.Minutes:00}:{time.Seconds:00}" : $"{time.Minutes:00}:{time.Seconds:00}";
+	}
+
 	private void VisiblePasswordBox_TextChanged(object sender, TextChangedEventArgs e)
 	{
 		if (!_syncingPasswordVisibility)
@@ -135,16 +293,16 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 		// message.
 		foreach (var saved in _userPreferencesService.ReadSavedLogins(_userPreferences))
 		{
-			if (!saved.username.Equals(username, StringComparison.OrdinalIgnoreCase))
+			if (!saved.Username.Equals(username, StringComparison.OrdinalIgnoreCase))
 			{
-				LoginStatusText.Text = Tr("CheckingLists") + "  " + saved.username;
-				List<UserSession> sessions = await _xtreamService.LoginAllAsync(servers, saved.username, saved.password);
+				LoginStatusText.Text = Tr("CheckingLists") + "  " + saved.Username;
+				List<UserSession> sessions = await _xtreamService.LoginAllAsync(servers, saved.Username, saved.Password);
 				if (sessions.Count > 0)
 				{
 					_loginAccesses.Add(new LoginAccessProfile
 					{
-						Username = saved.username,
-						Password = saved.password,
+						Username = saved.Username,
+						Password = saved.Password,
 						Sessions = sessions
 					});
 				}
@@ -404,17 +562,17 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			// The counter goes up by 50 on each progress callback and is clamped at 100, so it
 			// shows 50% and then 100%.
 			var loaded = await LoadSectionRawAsync(section, () => MediaCountText.Text = $"{Math.Clamp(++sectionSteps * 50, 0, 100)}%");
-			if (!loaded.ok)
+			if (!loaded.Success)
 			{
-				MediaCountText.Text = loaded.timedOut ? Tr("ServerSlow") : Tr("LoadFolderError");
+				MediaCountText.Text = loaded.TimedOut ? Tr("ServerSlow") : Tr("LoadFolderError");
 				return;
 			}
-			_categories = loaded.categories.ToList();
-			_allMedia = loaded.media.ToList();
+			_categories = loaded.Categories.ToList();
+			_allMedia = loaded.Media.ToList();
 			// Only a successful load is cached; a timeout or error is retried the next time the
 			// section is opened.
-			_sectionCategoriesCache[section] = loaded.categories.ToList();
-			_sectionMediaCache[section] = loaded.media.ToList();
+			_sectionCategoriesCache[section] = loaded.Categories.ToList();
+			_sectionMediaCache[section] = loaded.Media.ToList();
 		}
 		RegisterAdultContent(section, _categories, _allMedia);
 		ApplyScopedFavoriteState(_allMedia);
@@ -565,6 +723,30 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 		return Enumerable.Empty<MediaItem>();
 	}
 
+	private static string BuildContinueWatchingGroupKey(WatchProgress progress)
+	{
+		return BuildContinueWatchingGroupKey(progress.Type, progress.StreamId, progress.Name);
+	}
+
+	private static string BuildContinueWatchingGroupKey(MediaItem item)
+	{
+		return BuildContinueWatchingGroupKey(item.Type, item.StreamId, item.Name);
+	}
+
+	private static string BuildContinueWatchingGroupKey(MediaType type, int streamId, string name)
+	{
+		if (type == MediaType.Series)
+		{
+			return "series:" + NormalizeContinueSeriesName(name).ToLowerInvariant();
+		}
+		return type.ToString().ToLowerInvariant() + ":" + streamId.ToString(CultureInfo.InvariantCulture);
+	}
+
+	private static string NormalizeScopePart(string? value)
+	{
+		return (value ?? string.Empty).Trim().ToLowerInvariant();
+	}
+
 	private static string NormalizeContinueSeriesName(string value)
 	{
 		string normalized = value?.Trim() ?? string.Empty;
@@ -635,6 +817,29 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 		}
 		_currentCardPage = 1;
 		FilterMedia();
+	}
+
+	private void SavePlayerUiState()
+	{
+		string json;
+		try
+		{
+			json = JsonSerializer.Serialize(_playerUiState);
+		}
+		catch
+		{
+			return;
+		}
+		_playerUiTask = _playerUiTask.ContinueWith(delegate
+		{
+			try
+			{
+				System.IO.File.WriteAllText(PlayerUiStatePath, json);
+			}
+			catch
+			{
+			}
+		}, TaskScheduler.Default);
 	}
 
 	private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
