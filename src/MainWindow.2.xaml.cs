@@ -494,19 +494,7 @@ namespace MeltaLin
         /// </summary>
         private bool RequestAdultAccess()
         {
-            var dialog = new Window
-            {
-                Title = Tr("ProtectedContent"),
-                Width = 440,
-                SizeToContent = SizeToContent.Height,
-                Owner = this,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                ResizeMode = ResizeMode.NoResize,
-                Background = new SolidColorBrush(Color.FromRgb(10, 15, 18)),
-                Foreground = Brushes.White,
-                ShowInTaskbar = false
-            };
-            ApplyDialogControlTheme(dialog);
+            var dialog = CreateSmallDialog(Tr("ProtectedContent"), this);
 
             var content = new StackPanel { Margin = new Thickness(24) };
             content.Children.Add(new TextBlock
