@@ -110,6 +110,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			{
 				LoadingOverlay.Visibility = Visibility.Collapsed;
 				HideVodTransitionCover();
+				if (MainVideoView.MediaPlayer is not null) MainVideoView.Visibility = Visibility.Visible;
 			}
 		}));
 		_player.PlaybackFailed += generation => Dispatcher.BeginInvoke(new Action(() =>

@@ -7,11 +7,11 @@ namespace MeltaLin.Tests;
 public class PlayTests
 {
     /// <summary>
-    /// Serves a generated WAV (3 s of a 440 Hz tone) for the movie and live paths, 404 elsewhere.
+    /// Serves a generated WAV (30 s of a 440 Hz tone) for the movie and live paths, 404 elsewhere.
     /// </summary>
     private static TestServer MediaServer()
     {
-        var wav = MakeWav(seconds: 3);
+        var wav = MakeWav(seconds: 30);
         return new TestServer(request => request.Url!.AbsolutePath is "/movie/ana/pw/202.wav" or "/live/ana/pw/101.ts" ? (200, wav) : (404, Array.Empty<byte>()));
     }
 
@@ -47,6 +47,49 @@ public class PlayTests
         player.Play(new XtreamService().BuildMovieUrl(new UserSession { Username = "ana", Password = "pw", ServerBaseUrl = server.BaseUrl }, movie), movie);
 
         Assert.Equal(player.CurrentPlaybackGeneration, await failed);
+    }
+
+    [Fact]
+    public async Task Play_pause_play_pause_ends_paused()
+    {
+        using var server = MediaServer();
+        using var player = new PlayerService(new AppSettings());
+        await StartMovie(player, server.BaseUrl);
+
+        player.TogglePlayPause();
+        Assert.True(SpinWait.SpinUntil(() => player.MediaPlayer.State == LibVLCSharp.Shared.VLCState.Paused && !player.IsPlaying, TimeSpan.FromSeconds(5)));
+        player.TogglePlayPause();
+        Assert.True(SpinWait.SpinUntil(() => player.IsPlaying, TimeSpan.FromSeconds(5)));
+        player.TogglePlayPause();
+        Assert.True(SpinWait.SpinUntil(() => player.MediaPlayer.State == LibVLCSharp.Shared.VLCState.Paused, TimeSpan.FromSeconds(5)));
+        player.MediaPlayer.Stop();
+    }
+
+    [Fact]
+    public async Task StopSafeAsync_stops_the_stream_and_the_next_play_starts()
+    {
+        using var server = MediaServer();
+        using var player = new PlayerService(new AppSettings());
+        await StartMovie(player, server.BaseUrl);
+        Assert.True(SpinWait.SpinUntil(() => player.PositionMilliseconds > 0, TimeSpan.FromSeconds(10)));
+
+        await player.StopSafeAsync(700);
+        var position = player.PositionMilliseconds;
+        await Task.Delay(1500);
+        Assert.Equal(position, player.PositionMilliseconds);
+        Assert.False(player.IsPlaying || player.MediaPlayer.IsPlaying);
+
+        var generation = await StartMovie(player, server.BaseUrl);
+        Assert.Equal(player.CurrentPlaybackGeneration, generation);
+        player.MediaPlayer.Stop();
+    }
+
+    private static Task<int> StartMovie(PlayerService player, string baseUrl)
+    {
+        var movie = new MediaItem { StreamId = 202, Type = MediaType.Movie, ContainerExtension = "wav" };
+        var started = Next(h => player.PlaybackStarted += h);
+        player.Play(new XtreamService().BuildMovieUrl(new UserSession { Username = "ana", Password = "pw", ServerBaseUrl = baseUrl }, movie), movie);
+        return started;
     }
 
     private static async Task<int> Next(Action<Action<int>> subscribe)

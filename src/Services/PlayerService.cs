@@ -55,6 +55,7 @@ public sealed class PlayerService : IDisposable
         MediaPlayer = new MediaPlayer(LibVlc);
         MediaPlayer.TimeChanged += (_, e) => Interlocked.Exchange(ref _cachedPositionMilliseconds, Math.Max(0, e.Time));
         MediaPlayer.LengthChanged += (_, e) => Interlocked.Exchange(ref _cachedDurationMilliseconds, Math.Max(0, e.Length));
+        MediaPlayer.Playing += (_, _) => Volatile.Write(ref _cachedIsPlaying, 1);
         MediaPlayer.Paused += (_, _) => Volatile.Write(ref _cachedIsPlaying, 0);
         MediaPlayer.Stopped += (_, _) => Volatile.Write(ref _cachedIsPlaying, 0);
         MediaPlayer.EndReached += (_, _) => Volatile.Write(ref _cachedIsPlaying, 0);
@@ -331,10 +332,18 @@ public sealed class PlayerService : IDisposable
         SoftLeavePlayback();
     }
 
-    public Task StopSafeAsync(int timeoutMilliseconds = 700)
+    public async Task StopSafeAsync(int timeoutMilliseconds = 700)
     {
         SoftLeavePlayback();
-        return Task.CompletedTask;
+        if (_disposed) return;
+
+        // O Stop do LibVLC bloqueia; roda fora da UI e espera no maximo o limite.
+        var stop = Task.Run(() =>
+        {
+            try { MediaPlayer.Stop(); }
+            catch { }
+        });
+        await Task.WhenAny(stop, Task.Delay(timeoutMilliseconds));
     }
 
     public void SoftLeavePlayback()
