@@ -84,6 +84,41 @@ public class PlayTests
         player.MediaPlayer.Stop();
     }
 
+    [Fact]
+    public async Task Mute_and_volume_commands_apply_in_the_order_given()
+    {
+        using var server = MediaServer();
+        using var player = new PlayerService(new AppSettings());
+        await StartMovie(player, server.BaseUrl);
+
+        // Stop mutes and the next item unmutes; a mute followed by a volume above 0 ends unmuted.
+        player.Stop();
+        await StartMovie(player, server.BaseUrl);
+        await Task.Delay(300);
+        Assert.False(player.MediaPlayer.Mute);
+        player.SetMute(true);
+        player.SetVolume(60);
+        await Task.Delay(300);
+        Assert.False(player.MediaPlayer.Mute);
+        player.MediaPlayer.Stop();
+    }
+
+    [Fact]
+    public async Task Dispose_releases_the_native_player_and_playback_ends()
+    {
+        using var server = MediaServer();
+        var player = new PlayerService(new AppSettings());
+        await StartMovie(player, server.BaseUrl);
+        Assert.True(SpinWait.SpinUntil(() => player.PositionMilliseconds > 0, TimeSpan.FromSeconds(10)));
+
+        player.Dispose();
+        var position = player.PositionMilliseconds;
+        await Task.Delay(1500);
+        Assert.Equal(position, player.PositionMilliseconds);
+        Assert.Equal(IntPtr.Zero, player.MediaPlayer.NativeReference);
+        Assert.Equal(IntPtr.Zero, player.LibVlc.NativeReference);
+    }
+
     private static Task<int> StartMovie(PlayerService player, string baseUrl)
     {
         var movie = new MediaItem { StreamId = 202, Type = MediaType.Movie, ContainerExtension = "wav" };

@@ -16,6 +16,8 @@ public sealed class PlayerService : IDisposable
     private int _recovering;   // 1 = recuperando erro
     private int _volume;
     private bool _disposed;
+    private readonly object _nativeQueueLock = new();
+    private Task _nativeQueue = Task.CompletedTask;
 
     public LibVLC LibVlc { get; }
     public MediaPlayer MediaPlayer { get; }
@@ -154,15 +156,19 @@ public sealed class PlayerService : IDisposable
 
             MediaPlayer.Media = media;
 
-            try
+            // Vai para a fila nativa, depois de um mute ainda pendente do Stop anterior.
+            QueueNative(() =>
             {
-                MediaPlayer.Mute = false;
-                MediaPlayer.Volume = _volume;
-            }
-            catch
-            {
-                // A volume real sera aplicado novamente depois que o VLC inicializar o audio.
-            }
+                try
+                {
+                    MediaPlayer.Mute = false;
+                    MediaPlayer.Volume = _volume;
+                }
+                catch
+                {
+                    // A volume real sera aplicado novamente depois que o VLC inicializar o audio.
+                }
+            });
 
             if (startPositionMilliseconds > 0 && item.Type != MediaType.Live)
             {
@@ -368,7 +374,8 @@ public sealed class PlayerService : IDisposable
     {
         if (_disposed) return;
 
-        _ = Task.Run(() =>
+        // Os comandos rodam um de cada vez, na ordem em que foram pedidos.
+        lock (_nativeQueueLock) _nativeQueue = _nativeQueue.ContinueWith(_ =>
         {
             if (_disposed) return;
 
@@ -380,7 +387,7 @@ public sealed class PlayerService : IDisposable
             {
                 // A thread nativa nunca deve derrubar a UI.
             }
-        });
+        }, TaskScheduler.Default);
     }
 
     public void Dispose()
@@ -389,5 +396,10 @@ public sealed class PlayerService : IDisposable
         Interlocked.Increment(ref _playGeneration);
 
         Volatile.Write(ref _cachedIsPlaying, 0);
+
+        // Espera o comando nativo em curso; liberar o MediaPlayer encerra a reproducao.
+        _nativeQueue.Wait();
+        MediaPlayer.Dispose();
+        LibVlc.Dispose();
     }
 }
