@@ -227,7 +227,10 @@ namespace MeltaLin
         {
             if (_session == null) return;
 
-            var infoDocument = await _xtreamService.GetVodInfoAsync(_session, movie.StreamId);
+            var requestNumber = ++_detailsRequestNumber;
+            using var infoDocument = await _xtreamService.GetVodInfoAsync(_session, movie.StreamId);
+            // A details page opened after this request keeps its own plot and meta.
+            if (requestNumber != _detailsRequestNumber) return;
             if (infoDocument == null)
             {
                 DetailsPlotText.Text = movie.Plot ?? Tr("NoSynopsis");
@@ -277,8 +280,15 @@ namespace MeltaLin
             EpisodeList.ItemsSource = null;
             _seriesEpisodes.Clear();
 
-            var infoDocument = await _xtreamService.GetSeriesInfoRawAsync(_session, series.StreamId);
-            if (infoDocument == null) return;
+            var requestNumber = ++_detailsRequestNumber;
+            using var infoDocument = await _xtreamService.GetSeriesInfoRawAsync(_session, series.StreamId);
+            // A details page opened after this request keeps its own seasons and episodes.
+            if (requestNumber != _detailsRequestNumber) return;
+            if (infoDocument == null)
+            {
+                DetailsPlotText.Text = series.Plot ?? Tr("NoSynopsis");
+                return;
+            }
 
             try
             {
@@ -313,6 +323,8 @@ namespace MeltaLin
                 {
                     // A season key that is not numeric is grouped under season 0.
                     var seasonNumber = int.TryParse(season.Name, out var sn) ? sn : 0;
+                    // A season that is not a list of episodes is skipped; the others are still shown.
+                    if (season.Value.ValueKind != JsonValueKind.Array) continue;
 
                     foreach (var episode in season.Value.EnumerateArray())
                     {
@@ -352,9 +364,10 @@ namespace MeltaLin
                 if (seasons.Count > 0)
                     SeasonList.SelectedIndex = 0;
             }
-            catch
+            catch (Exception ex)
             {
                 // Se uma temporada vier em formato diferente, evita fechar o programa.
+                App.LogException("CARREGAR SERIE", ex);
             }
         }
 

@@ -57,6 +57,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 	private readonly Dictionary<string, List<MediaItem>> _sectionMediaCache = new Dictionary<string, List<MediaItem>>();
 	private int _currentCardPage = 1;
 	private int _playRequestNumber;
+	private int _detailsRequestNumber;
 	private int _lastAllowedCategoryIndex;
 	private DateTime _lastProgressSave;
 	private string? _lastUpdateNotificationVersion;
@@ -563,6 +564,11 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 			// The counter goes up by 50 on each progress callback and is clamped at 100, so it
 			// shows 50% and then 100%.
 			var loaded = await LoadSectionRawAsync(section, () => MediaCountText.Text = $"{Math.Clamp(++sectionSteps * 50, 0, 100)}%");
+			// Another section opened while this one was loading keeps its own lists.
+			if (_section != section)
+			{
+				return;
+			}
 			if (!loaded.Success)
 			{
 				MediaCountText.Text = loaded.TimedOut ? Tr("ServerSlow") : Tr("LoadFolderError");

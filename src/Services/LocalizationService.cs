@@ -243,9 +243,9 @@ public static class LocalizationService
         if (root is Window window)
             window.Title = TranslateLiteral(language, window.Title);
 
-        // Only plain string tooltips are handled; a tooltip that holds an element is left as it
-        // is.
-        if (root is FrameworkElement fe && fe.ToolTip is string tooltip && !string.IsNullOrWhiteSpace(tooltip))
+        // Only plain string tooltips that are not data-bound are handled; a tooltip that holds an
+        // element is left as it is.
+        if (root is FrameworkElement fe && !BindingOperations.IsDataBound(fe, FrameworkElement.ToolTipProperty) && fe.ToolTip is string tooltip && !string.IsNullOrWhiteSpace(tooltip))
             fe.ToolTip = TranslateDecoratedText(language, tooltip);
 
         // Data-bound text is skipped, because assigning a local value would replace the binding
@@ -383,9 +383,9 @@ public static class LocalizationService
                 continue;
 
             var rest = text[token.Length..];
-            // PreserveCasing is checked against the matched prefix, not the whole text, so digits
-            // and other words after it do not affect casing.
-            translated = PreserveCasing(prefix, T(language, key)) + " " + rest;
+            // PreserveCasing is checked against the prefix as written in the text, not the whole
+            // text, so digits and other words after it do not affect casing.
+            translated = PreserveCasing(text[..prefix.Length], T(language, key)) + " " + rest;
             return true;
         }
 
