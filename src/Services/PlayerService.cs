@@ -156,18 +156,12 @@ public sealed class PlayerService : IDisposable
 
             MediaPlayer.Media = media;
 
-            // Vai para a fila nativa, depois de um mute ainda pendente do Stop anterior.
+            // Vai para a fila nativa, depois de um mute ainda pendente do Stop anterior. Uma falha
+            // ali e ignorada; a volume real sera aplicado novamente depois que o VLC inicializar o audio.
             QueueNative(() =>
             {
-                try
-                {
-                    MediaPlayer.Mute = false;
-                    MediaPlayer.Volume = _volume;
-                }
-                catch
-                {
-                    // A volume real sera aplicado novamente depois que o VLC inicializar o audio.
-                }
+                MediaPlayer.Mute = false;
+                MediaPlayer.Volume = _volume;
             });
 
             if (startPositionMilliseconds > 0 && item.Type != MediaType.Live)
